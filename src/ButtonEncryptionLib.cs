@@ -192,6 +192,8 @@ public unsafe class ButtonEncryption
 /// each call. PreserveSig passes native return values through unchanged, so failures do not become
 /// exceptions. Callers must check the results themselves, such as null pointers, 0 from OpenSSL
 /// calls, or ERR_get_error.
+/// Here there is no mixed-mode image: under Mono the DllImport above each line binds it to
+/// libcrypto.so.3, the C library or libstdc++.so.6.
 /// </summary>
 internal class Module
 {
