@@ -40,10 +40,10 @@ public unsafe class ButtonEncryption
 	/// </summary>
 	private unsafe sbyte* StringToCharPtr(string value)
 	{
-		ushort a1;
+		int a1;
 		sbyte* ret;
 		int  length = value.Length;
-		ushort length2 = (ushort)(length + 1);
+		uint length2 = (uint)(length + 1);
 		ret = (sbyte*)Module.@new(length2);
 		for (a1 = 0; a1 < length; ++a1)
 		{

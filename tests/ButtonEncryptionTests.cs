@@ -27,7 +27,16 @@ public class ButtonEncryptionTests
 	[Fact]
 	public void SignAndEncryptGivesPemThatTheRecipientDecryptsToOnePairALine()
 	{
-		string pem = new ButtonEncryption().SignAndEncrypt("a=1,b=2,c=3", Signer + "-key.pem", Signer + "-cert.pem", Recipient + "-cert.pem");
+		Assert.Equal("a=1\nb=2\nc=3", SignAndDecrypt("a=1,b=2,c=3"));
+
+		// Text of 65535 chars or more is longer than a 16-bit length can hold.
+		string value = new string('x', 65529);
+		Assert.Equal("a=" + value + "\nb=2", SignAndDecrypt("a=" + value + ",b=2"));
+	}
+
+	static string SignAndDecrypt(string data)
+	{
+		string pem = new ButtonEncryption().SignAndEncrypt(data, Signer + "-key.pem", Signer + "-cert.pem", Recipient + "-cert.pem");
 
 		Assert.StartsWith("-----BEGIN PKCS7-----", pem);
 		IntPtr p7 = Crypto.PEM_read_bio_PKCS7(Bio(pem), IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
@@ -35,9 +44,11 @@ public class ButtonEncryptionTests
 		IntPtr cert = Crypto.PEM_read_bio_X509(Bio(File.ReadAllText(Recipient + "-cert.pem")), IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
 		IntPtr content = Crypto.PKCS7_dataDecode(p7, key, IntPtr.Zero, cert);
 		Assert.NotEqual(IntPtr.Zero, content);
-		byte[] buffer = new byte[256];
-		int length = Crypto.BIO_read(content, buffer, buffer.Length);
-		Assert.Equal("a=1\nb=2\nc=3", Encoding.ASCII.GetString(buffer, 0, length));
+		StringBuilder text = new StringBuilder();
+		byte[] buffer = new byte[4096];
+		for (int length; (length = Crypto.BIO_read(content, buffer, buffer.Length)) > 0; )
+			text.Append(Encoding.ASCII.GetString(buffer, 0, length));
+		return text.ToString();
 	}
 
 	// A memory BIO reads the text in place, so the text is copied to native memory that stays.
