@@ -108,12 +108,7 @@ public unsafe class ButtonEncryption
 			Check(memBio != null && Module.PEM_write_bio_PKCS7(memBio, p7) > 0, "Write the PEM");
 			sbyte* pem;
 			int length = Module.BIO_ctrl(memBio, BIO_CTRL_INFO, 0, &pem);
-			sbyte* copy = (sbyte*)Module.@new((uint)(length + 1));
-			Module.memcpy(copy, pem, (uint)length);
-			copy[length] = 0;
-			string result = new string(copy);
-			Module.delete(copy);
-			return result;
+			return new string(pem, 0, length);
 		}
 		finally
 		{
