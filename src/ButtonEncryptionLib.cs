@@ -18,19 +18,17 @@ public unsafe class ButtonEncryption
 	/// unchanged. Example: "a,b,c" becomes "a\nb\nc".
 	/// </summary>
 	private unsafe sbyte* Reformat(sbyte* input)
-   	{
-	   sbyte*	a1;
-	   sbyte* ret;
-       a1 = Module.strchr(input, ',');
-       while(a1 != null )
-       {
-		 *a1 = (sbyte)10;
-         // Searching again from the byte just replaced visits each comma once, because that byte
-         // is now a line feed, not a comma.
-         a1 = Module.strchr(a1, ',');
- 	   }
-	   ret = input;
-	   return ret;
+	{
+		sbyte* comma;
+		comma = Module.strchr(input, ',');
+		while (comma != null)
+		{
+			*comma = (sbyte)'\n';
+			// Searching again from the byte just replaced visits each comma once, because that byte
+			// is now a line feed, not a comma.
+			comma = Module.strchr(comma, ',');
+		}
+		return input;
 	}
 
 	/// <summary>
