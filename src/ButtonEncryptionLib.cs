@@ -38,20 +38,19 @@ public unsafe class ButtonEncryption
 	/// </summary>
 	private unsafe sbyte* StringToCharPtr(string value)
 	{
-		int a1;
+		int i;
 		sbyte* ret;
 		int  length = value.Length;
-		uint length2 = (uint)(length + 1);
-		ret = (sbyte*)Module.@new(length2);
-		for (a1 = 0; a1 < length; ++a1)
+		uint size = (uint)(length + 1);
+		ret = (sbyte*)Module.@new(size);
+		for (i = 0; i < length; ++i)
 		{
 			// Each UTF-16 char is cut to its low 8 bits, so only ASCII text survives unchanged.
-			ret[a1] = (sbyte)value[a1];
+			ret[i] = (sbyte)value[i];
 		}
 		// strchr and strlen find the end of the text by this terminator.
 		ret[length] = 0;
-		sbyte* result = ret;
-		return result;
+		return ret;
 	}
 
 	// constructor with verbose parameter....
